@@ -1,0 +1,36 @@
+namespace LomoType
+{
+    public enum ControlMessageType : int
+    {
+        DeviceId              = 0x10,
+        VersionMismatch       = 0x11,
+        PairingRequired       = 0x20,
+        PairingCode           = 0x21,
+        PairingResult         = 0x22,
+        PairingDenied         = 0x23,
+        Watch                 = 0x30,
+        Unwatch               = 0x31,
+        StartRecord           = 0x40,
+        StopRecord            = 0x41,
+        RecordBusy            = 0x42,
+        RecordRejected        = 0x43,
+        Text                  = 0x50,
+        InputSync             = 0x51,
+        InputSyncPhoto        = 0x52,
+        ImageStart            = 0x53,
+        ImageContinue         = 0x54,
+        ImageEnd              = 0x55,
+        AsrFormRequest        = 0x60,
+        AsrFormResponse       = 0x61,
+        AsrFormCancel         = 0x62,
+        Dim                   = 0x70,
+        Restore               = 0x71,
+        Heartbeat             = 0x80,
+        Bye                   = 0x90,
+        SwitchResult          = 0x91,
+        PcQuit                = 0xA0,
+        Detach                = 0xA1,
+        OsSuspend             = 0xA2,
+        OsShutdown            = 0xA3,
+    }
+}

@@ -1,0 +1,12 @@
+namespace LomoType
+{
+    public enum LogLevel
+    {
+        Trace,
+        Debug,
+        Info,
+        Warning,
+        Error,
+        Critical
+    }
+}

@@ -1,0 +1,9 @@
+namespace LomoType
+{
+    public enum OverlayContentMode
+    {
+        Text,
+        Waveform,
+        Photo
+    }
+}

@@ -1,0 +1,4 @@
+namespace LomoType
+{
+    public enum PairingOutcome { Success, Failed, Cancelled }
+}

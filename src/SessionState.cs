@@ -1,0 +1,10 @@
+namespace LomoType
+{
+    public enum SessionState
+    {
+        Idle,
+        Connected,
+        AwaitingTakeover,
+        AwaitingPairing
+    }
+}

@@ -1,0 +1,4 @@
+namespace LomoType
+{
+    public enum TakeoverOutcome { Authorized, VersionMismatch, PairingDenied, Cancelled }
+}

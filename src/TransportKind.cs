@@ -1,0 +1,9 @@
+namespace LomoType
+{
+    public enum TransportKind
+    {
+        None,
+        Lan,
+        Bluetooth
+    }
+}
