@@ -1,4 +1,4 @@
 namespace LomoType
 {
-    public enum PairingOutcome { Success, Failed, Cancelled }
+    public enum PairingOutcome { Accepted, Failed, Cancelled }
 }

@@ -1,0 +1,28 @@
+#!/usr/bin/env bash
+# Builds the program and its tests, then runs every test under Mono inside a virtual X display.
+# On a new machine it first installs what is missing from Debian's packages.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+packages=(mono-devel libmono-system-windows-forms4.0-cil libmono-system-web-extensions4.0-cil libgdiplus xvfb xauth)
+missing=()
+for p in "${packages[@]}"; do
+  dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")
+done
+if [ ${#missing[@]} -gt 0 ]; then
+  apt-get update
+  DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends "${missing[@]}"
+fi
+
+dotnet build tests/LomoType.Tests/LomoType.Tests.csproj -c Release
+runner="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+
+# Settings and the log go to a scratch folder, not the user's own.
+export XDG_CONFIG_HOME="$(mktemp -d)"
+export MONO_IOMAP=all
+log="$(mktemp)"
+status=0
+xvfb-run -a -s "-screen 0 1280x1024x24" mono "$runner" tests/LomoType.Tests/bin/Release/net48/LomoType.Tests.dll -noappdomain 2>&1 | tee "$log" || status=$?
+# xunit's summary line, restated as "N passed, N failed".
+awk -F'[:,]' '/Total:/ { print $2 - $4 - $6 - $8 " passed, " $6 + $4 " failed, " $8 + 0 " skipped" }' "$log" | tail -1
+exit $status
