@@ -4,17 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-packages=(mono-devel libmono-system-windows-forms4.0-cil libmono-system-web-extensions4.0-cil libgdiplus xvfb xauth)
-missing=()
-for p in "${packages[@]}"; do
-  dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")
-done
-if [ ${#missing[@]} -gt 0 ]; then
-  apt-get update
-  DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends "${missing[@]}"
-fi
-
-dotnet build tests/LomoType.Tests/LomoType.Tests.csproj -c Release
+./setup.sh tests/LomoType.Tests/LomoType.Tests.csproj
 runner="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 
 # Settings and the log go to a scratch folder, not the user's own.

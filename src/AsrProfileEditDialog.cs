@@ -314,10 +314,10 @@ namespace LomoType
 			else
 				Result.Model = "";
 
-			// FireSend sets _closed before Close(), so the FormClosed handler does not also send a
-			// cancel.
-			DialogResult = DialogResult.OK;
+			// FireSend sets _closed before the dialog closes (setting DialogResult closes a modal
+			// dialog at once under Mono), so the FormClosed handler does not also send a cancel.
 			FireSend();
+			DialogResult = DialogResult.OK;
 			Close();
 		}
 

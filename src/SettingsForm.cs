@@ -119,7 +119,9 @@ namespace LomoType
             _hotkeyStatus = new Label
             {
                 Text = Strings.Get("hotkey_status_idle"),
-                AutoSize = true,
+                AutoSize = false,
+                Size = new Size(560, 24),
+                TextAlign = ContentAlignment.MiddleCenter,
                 ForeColor = UiTheme.TextSubtle,
                 Font = UiTheme.Sized(_font, UiTheme.StatusFontSize),
             };

@@ -20,7 +20,6 @@ namespace LomoType
             Action center = () => control.Left = Math.Max(0, (parent.ClientSize.Width - control.Width) / 2);
             center();
             parent.Resize += (s, e) => center();
-            control.SizeChanged += (s, e) => center();
         }
 
         /// <summary>A bold title over a muted description; y moves below them.</summary>
