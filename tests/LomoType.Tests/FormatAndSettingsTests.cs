@@ -141,15 +141,6 @@ namespace LomoType.Tests
     /// <summary>The wire formats: TCP frames, the discovery packet and the DeviceId text.</summary>
     public class ProtocolFormatTests
     {
-        private static byte[] Frame(ControlMessageType type, byte[] payload)
-        {
-            var frame = new byte[3 + payload.Length];
-            frame[0] = (byte)type;
-            frame[1] = (byte)(payload.Length >> 8);
-            frame[2] = (byte)payload.Length;
-            Array.Copy(payload, 0, frame, 3, payload.Length);
-            return frame;
-        }
 
         [Theory]
         [InlineData(ControlMessageType.Text, "你好, world ✓")]
@@ -176,7 +167,7 @@ namespace LomoType.Tests
             var image = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
             byte[] payload = TcpMessage.BuildInputSyncPhotoPayload(image, "截图 1.png", 3000000000L, 1920, 1080);
 
-            var msg = TcpMessage.Parse(Frame(ControlMessageType.InputSyncPhoto, payload));
+            var msg = TcpMessage.Parse(Phone.Frame(ControlMessageType.InputSyncPhoto, payload));
 
             Assert.Equal(ControlMessageType.InputSyncPhoto, msg.Type);
             Assert.Equal(image, msg.PhotoBytes);

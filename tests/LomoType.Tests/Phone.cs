@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Windows.Forms;
 using LomoType;
 
 namespace LomoType.Tests
@@ -52,6 +54,41 @@ namespace LomoType.Tests
             var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (!_inbox.IsCompleted && DateTime.UtcNow < deadline) Thread.Sleep(20);
             return _inbox.IsCompleted;
+        }
+
+        /// <summary>A frame as the phone writes it: [type][2-byte big-endian length][payload], the payload joined from the parts.</summary>
+        public static byte[] Frame(ControlMessageType type, params byte[][] parts)
+        {
+            byte[] payload = parts.SelectMany(part => part).ToArray();
+            var frame = new byte[3 + payload.Length];
+            frame[0] = (byte)type;
+            frame[1] = (byte)(payload.Length >> 8);
+            frame[2] = (byte)payload.Length;
+            payload.CopyTo(frame, 3);
+            return frame;
+        }
+
+        /// <summary>
+        /// The Clipboard's text once it equals expected, or its last text after 5 s; read on an STA
+        /// thread of its own.
+        /// </summary>
+        public static string WaitForClipboard(string expected)
+        {
+            string text = null;
+            var reader = new Thread(() =>
+            {
+                var deadline = DateTime.UtcNow.AddSeconds(5);
+                do
+                {
+                    try { text = Clipboard.GetText(); } catch (Exception) { }
+                    if (text == expected) return;
+                    Thread.Sleep(50);
+                } while (DateTime.UtcNow < deadline);
+            }) { IsBackground = true };
+            reader.SetApartmentState(ApartmentState.STA);
+            reader.Start();
+            reader.Join(10000);
+            return text;
         }
 
         private void ReadLoop()

@@ -19,6 +19,8 @@ namespace LomoType.Tests
             "[{\"id\":\"p1\",\"displayName\":\"Prov\",\"defaultEndpoint\":\"wss://x\"," +
             "\"credentialFields\":[{\"key\":\"apiKey\",\"label\":\"API key\"}]}]";
 
+        private static byte[] Json(string json) => Encoding.UTF8.GetBytes(json);
+
         [Fact]
         public void PairedPhoneTextReachesTheClipboard()
         {
@@ -31,7 +33,7 @@ namespace LomoType.Tests
                 {
                     Assert.NotNull(shown);
                     phone.SendText("hello from the phone");
-                    Assert.Equal("hello from the phone", JoinedProgram.WaitForClipboard("hello from the phone"));
+                    Assert.Equal("hello from the phone", Phone.WaitForClipboard("hello from the phone"));
                 }
             }
         }
@@ -115,9 +117,8 @@ namespace LomoType.Tests
             using (var app = JoinedProgram.Start())
             using (var phone = app.PairPhone("asr-send"))
             {
-                phone.SendRaw(JoinedProgram.Frame(ControlMessageType.AsrFormRequest,
-                    "{\"id\":\"r1\",\"providers\":" + Providers +
-                    ",\"form\":{\"name\":\"Mine\",\"provider\":\"p1\",\"endpoint\":\"wss://y\",\"apiKey\":\"k\"}}"));
+                phone.SendRaw(Phone.Frame(ControlMessageType.AsrFormRequest, Json("{\"id\":\"r1\",\"providers\":" + Providers +
+                    ",\"form\":{\"name\":\"Mine\",\"provider\":\"p1\",\"endpoint\":\"wss://y\",\"apiKey\":\"k\"}}")));
                 var dialog = app.WaitForDialog();
                 Assert.NotNull(dialog);
                 var send = app.OnUi(() => JoinedProgram.Descendants(dialog).OfType<RoundedButton>()
@@ -141,15 +142,14 @@ namespace LomoType.Tests
             using (var app = JoinedProgram.Start())
             using (var phone = app.PairPhone("asr-cancel"))
             {
-                phone.SendRaw(JoinedProgram.Frame(ControlMessageType.AsrFormRequest,
-                    "{\"id\":\"r2\",\"providers\":" + Providers + "}"));
+                phone.SendRaw(Phone.Frame(ControlMessageType.AsrFormRequest, Json("{\"id\":\"r2\",\"providers\":" + Providers + "}")));
                 Assert.NotNull(app.WaitForDialog());
-                phone.SendRaw(JoinedProgram.Frame(ControlMessageType.AsrFormCancel, "{\"id\":\"r2\"}"));
+                phone.SendRaw(Phone.Frame(ControlMessageType.AsrFormCancel, Json("{\"id\":\"r2\"}")));
                 Assert.True(app.WaitForNoDialog());
                 // The phone cancelled it: the PC echoes nothing back.
                 Assert.Throws<TimeoutException>(() => phone.Expect(ControlMessageType.AsrFormCancel, 1000));
 
-                phone.SendRaw(JoinedProgram.Frame(ControlMessageType.AsrFormRequest, "{\"id\":\"r3\",\"providers\":[]}"));
+                phone.SendRaw(Phone.Frame(ControlMessageType.AsrFormRequest, Json("{\"id\":\"r3\",\"providers\":[]}")));
                 var cancel = JsonCodec.ParseObject(phone.Expect(ControlMessageType.AsrFormCancel).Text);
                 Assert.Equal("r3", JsonCodec.Unquote(cancel["id"]));
                 Assert.False(app.OnUi(() => app.OpenForms().OfType<AsrProfileEditDialog>().Any()));
@@ -289,37 +289,7 @@ namespace LomoType.Tests
             finally { Lan.PairingCodeGenerated -= capture; }
         }
 
-        /// <summary>A phone frame: [type][2-byte big-endian length][UTF-8 payload].</summary>
-        public static byte[] Frame(ControlMessageType type, string json)
-        {
-            var payload = Encoding.UTF8.GetBytes(json);
-            var frame = new byte[3 + payload.Length];
-            frame[0] = (byte)type;
-            frame[1] = (byte)(payload.Length >> 8);
-            frame[2] = (byte)payload.Length;
-            payload.CopyTo(frame, 3);
-            return frame;
-        }
 
-        /// <summary>The Clipboard's text once it equals expected, or its last text after a few seconds.</summary>
-        public static string WaitForClipboard(string expected)
-        {
-            string text = null;
-            var reader = new Thread(() =>
-            {
-                var deadline = DateTime.UtcNow.AddMilliseconds(WaitMs);
-                do
-                {
-                    try { text = Clipboard.GetText(); } catch (Exception) { }
-                    if (text == expected) return;
-                    Thread.Sleep(50);
-                } while (DateTime.UtcNow < deadline);
-            });
-            reader.SetApartmentState(ApartmentState.STA);
-            reader.Start();
-            reader.Join(WaitMs * 2);
-            return text;
-        }
 
         public void Dispose()
         {

@@ -54,7 +54,28 @@ namespace LomoType.Tests
             var keys = rig.WaitKeys(2);
             Assert.Equal(new[] { "^v", "{ENTER}" }, keys.Select(k => k.Key));
             Assert.True(keys[1].Ms - keys[0].Ms >= 250, "suffix pressed " + (keys[1].Ms - keys[0].Ms) + " ms after the paste, expected about 300");
-            WaitUntil(() => ReadClipboard() == "hello 你好", "Clipboard holds the text (last read: " + ReadClipboard() + ")");
+            Assert.Equal("hello 你好", Phone.WaitForClipboard("hello 你好"));
+        }
+
+        [Fact]
+        public void RegeneratedCode_ReplacesTheShownOne()
+        {
+            using var rig = new Rig(NewConfig());
+            var phone = rig.LanPhone();
+            phone.SendDeviceId("dev-1");
+            phone.Expect(ControlMessageType.PairingRequired);
+            string oldCode = rig.TakeCode();
+
+            string newCode;
+            do
+            {
+                rig.Lan.RegeneratePairingCode();
+                newCode = rig.TakeCode();
+            } while (newCode == oldCode);
+            phone.Send(new TcpMessage { Type = ControlMessageType.PairingCode, Text = oldCode });
+            Assert.Equal("fail", phone.Expect(ControlMessageType.PairingResult).Text);
+            phone.Send(new TcpMessage { Type = ControlMessageType.PairingCode, Text = newCode });
+            Assert.Equal("ok", phone.Expect(ControlMessageType.PairingResult).Text);
         }
 
         [Fact]
@@ -186,10 +207,10 @@ namespace LomoType.Tests
             using var rig = new Rig(NewConfig());
             var phone = rig.ConnectPaired("dev-1");
 
-            phone.SendRaw(Frame(ControlMessageType.ImageStart, U32(7), U32(6), new byte[] { 2 }));
-            phone.SendRaw(Frame(ControlMessageType.ImageContinue, U32(7), new byte[] { 1, 2, 3 }));
-            phone.SendRaw(Frame(ControlMessageType.ImageContinue, U32(7), new byte[] { 4, 5, 6 }));
-            phone.SendRaw(Frame(ControlMessageType.ImageEnd, U32(7)));
+            phone.SendRaw(Phone.Frame(ControlMessageType.ImageStart, U32(7), U32(6), new byte[] { 2 }));
+            phone.SendRaw(Phone.Frame(ControlMessageType.ImageContinue, U32(7), new byte[] { 1, 2, 3 }));
+            phone.SendRaw(Phone.Frame(ControlMessageType.ImageContinue, U32(7), new byte[] { 4, 5, 6 }));
+            phone.SendRaw(Phone.Frame(ControlMessageType.ImageEnd, U32(7)));
 
             Assert.True(rig.Images.TryTake(out var image, WaitMs), "ImageReceived raised");
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, image.Bytes);
@@ -321,33 +342,9 @@ namespace LomoType.Tests
             }
         }
 
-        /// <summary>The Clipboard read on an STA thread of its own, bounded in time.</summary>
-        private static string ReadClipboard()
-        {
-            string text = null;
-            var thread = new Thread(() =>
-            {
-                try { text = Clipboard.GetText(); }
-                catch (Exception ex) { text = "<" + ex.GetType().Name + ": " + ex.Message + ">"; }
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            return thread.Join(3000) ? text : "<Clipboard.GetText did not return>";
-        }
 
         private static byte[] U32(uint v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
 
-        /// <summary>[type][2B big-endian length][payload], the payload joined from the parts.</summary>
-        private static byte[] Frame(ControlMessageType type, params byte[][] parts)
-        {
-            byte[] payload = parts.SelectMany(p => p).ToArray();
-            var frame = new byte[3 + payload.Length];
-            frame[0] = (byte)type;
-            frame[1] = (byte)(payload.Length >> 8);
-            frame[2] = (byte)payload.Length;
-            payload.CopyTo(frame, 3);
-            return frame;
-        }
 
         /// <summary>
         /// The parts joined as Program.Join joins them, with a key-recording InjectionQueue, the
