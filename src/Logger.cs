@@ -14,14 +14,12 @@ namespace LomoType
         internal static string LogPath =>
             Path.Combine(Path.GetDirectoryName(AppConfig.DefaultConfigPath), "lomotype.log");
 
-        public static void Error(string message, Exception ex = null) => Write(LogLevel.Error, message, ex);
-
-        private static void Write(LogLevel level, string message, Exception ex)
+        public static void Error(string message, Exception ex = null)
         {
             try
             {
                 string line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} [{1}] {2}{3}{4}",
-                    DateTime.Now, level, message, ex == null ? "" : " | " + ex, Environment.NewLine);
+                    DateTime.Now, LogLevel.Error, message, ex == null ? "" : " | " + ex, Environment.NewLine);
                 lock (_lock)
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(LogPath));

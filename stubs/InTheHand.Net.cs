@@ -75,14 +75,13 @@ namespace InTheHand.Net.Sockets
 
     public class BluetoothListener
     {
-        private readonly Guid _service;
         private TcpListener _listener;
 
         public string ServiceName { get; set; }
 
+        /// <summary>Over loopback the service is found by its port, so the Guid is not used.</summary>
         public BluetoothListener(Guid service)
         {
-            _service = service;
         }
 
         public void Start()
