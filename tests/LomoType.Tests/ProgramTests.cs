@@ -132,7 +132,7 @@ namespace LomoType.Tests
                 Assert.Equal("p1", JsonCodec.Unquote(form["provider"]));
                 Assert.Equal("wss://y", JsonCodec.Unquote(form["endpoint"]));
                 Assert.Equal("k", JsonCodec.Unquote(form["apiKey"]));
-                Assert.True(app.WaitForNoDialog());
+                Assert.True(app.WaitForClosed(dialog));
             }
         }
 
@@ -143,9 +143,10 @@ namespace LomoType.Tests
             using (var phone = app.PairPhone("asr-cancel"))
             {
                 phone.SendRaw(Phone.Frame(ControlMessageType.AsrFormRequest, Json("{\"id\":\"r2\",\"providers\":" + Providers + "}")));
-                Assert.NotNull(app.WaitForDialog());
+                var dialog = app.WaitForDialog();
+                Assert.NotNull(dialog);
                 phone.SendRaw(Phone.Frame(ControlMessageType.AsrFormCancel, Json("{\"id\":\"r2\"}")));
-                Assert.True(app.WaitForNoDialog());
+                Assert.True(app.WaitForClosed(dialog));
                 // The phone cancelled it: the PC echoes nothing back.
                 Assert.Throws<TimeoutException>(() => phone.Expect(ControlMessageType.AsrFormCancel, 1000));
 
@@ -236,8 +237,8 @@ namespace LomoType.Tests
         public AsrProfileEditDialog WaitForDialog() =>
             WaitFor(() => OpenForms().OfType<AsrProfileEditDialog>().FirstOrDefault(d => d.Visible && d.Modal));
 
-        public bool WaitForNoDialog() =>
-            WaitFor(() => OpenForms().OfType<AsrProfileEditDialog>().Any() ? null : "closed") != null;
+        /// <summary>True once the dialog's ShowDialog has returned and the relay disposed it.</summary>
+        public bool WaitForClosed(Form dialog) => WaitFor(() => dialog.IsDisposed ? "closed" : null) != null;
 
         /// <summary>The open windows; call on the UI thread.</summary>
         public List<Form> OpenForms() => Application.OpenForms.Cast<Form>().Where(f => !f.IsDisposed).ToList();

@@ -76,6 +76,7 @@ namespace LomoType.Tests
             Assert.Equal("fail", phone.Expect(ControlMessageType.PairingResult).Text);
             phone.Send(new TcpMessage { Type = ControlMessageType.PairingCode, Text = newCode });
             Assert.Equal("ok", phone.Expect(ControlMessageType.PairingResult).Text);
+            WaitUntil(() => rig.Lan.ConnectedDeviceId == "dev-1", "session with dev-1");
         }
 
         [Fact]
