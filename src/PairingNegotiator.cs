@@ -45,12 +45,7 @@ namespace LomoType
             _cancelled = true;
             try
             {
-                lock (_writeLock)
-                {
-                    var bytes = new TcpMessage { Type = quitType }.ToBytes();
-                    _stream.Write(bytes, 0, bytes.Length);
-                    _stream.Flush();
-                }
+                Send(new TcpMessage { Type = quitType });
                 _stream.Close();
             }
             catch { }
