@@ -57,7 +57,8 @@ namespace LomoType
             {
               // The icon is copied into a new 96x96 bitmap, so the bitmap stays valid after the
               // icon is disposed.
-              iconBmp = new Bitmap(icon.ToBitmap(), 96, 96);
+              using (var iconImage = icon.ToBitmap())
+                iconBmp = new Bitmap(iconImage, 96, 96);
             }
           }
         }

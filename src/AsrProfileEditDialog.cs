@@ -74,9 +74,13 @@ namespace LomoType
 				_providerCombo.SelectedIndex = _providers.Count > 0 ? 0 : -1;
 			}
 			// These are set after SelectedIndex on purpose: the handler above has already written
-			// the provider defaults, and these lines replace them with the profile's own values.
-			_nameBox.Text = Result.Name;
-			_endpointBox.Text = Result.Endpoint;
+			// the provider defaults, and for an edited profile these lines replace them with the
+			// profile's own values; a new profile keeps the defaults.
+			if (_isEdit)
+			{
+				_nameBox.Text = Result.Name;
+				_endpointBox.Text = Result.Endpoint;
+			}
 			// The handler already built the credential fields, but with empty text boxes; this
 			// rebuild picks up the values just placed in Result.
 			if (_providerCombo.SelectedIndex >= 0)
@@ -375,7 +379,9 @@ namespace LomoType
 
 		private void RebuildCredentialFields()
 		{
-			_credPanel.Controls.Clear();
+			// Disposing a field removes it from the panel and frees its window handle.
+			while (_credPanel.Controls.Count > 0)
+				_credPanel.Controls[0].Dispose();
 			if (_providerCombo.SelectedIndex < 0) return;
 			var schema = _providers[_providerCombo.SelectedIndex];
 			var fields = schema.CredentialFields;

@@ -157,6 +157,8 @@ namespace LomoType
                     sb.Append("\\par\n");
                 }
             }
+            // Resets the list's indents for the blocks that follow.
+            sb.Append("\\pard\n");
         }
 
         static void RenderListPrefix(StringBuilder sb, ListItemBlock item, bool ordered, int idx)

@@ -46,9 +46,10 @@ namespace LomoType
             try
             {
                 Send(new TcpMessage { Type = quitType });
-                _stream.Close();
             }
             catch { }
+            // Closed even when the write failed, so the blocked Read still ends.
+            try { _stream?.Close(); } catch { }
         }
 
         /// <summary>A new code replaces the current one, which is refused from then on.</summary>

@@ -148,6 +148,8 @@ namespace LomoType
             {
                 IntPtr hRgn = CreateRoundRectRgn(0, 0, _form.Width, _form.Height, 32, 32);
                 _form.Region = Region.FromHrgn(hRgn);
+                // The Region holds a copy, so the native handle is released here.
+                DeleteObject(hRgn);
             };
 
             _form.Show();
@@ -199,5 +201,8 @@ namespace LomoType
 
         [DllImport("Gdi32.dll", EntryPoint = "CreateRoundRectRgn")]
         private static extern IntPtr CreateRoundRectRgn(int nLeftRect, int nTopRect, int nRightRect, int nBottomRect, int nWidthEllipse, int nHeightEllipse);
+
+        [DllImport("Gdi32.dll", EntryPoint = "DeleteObject")]
+        private static extern bool DeleteObject(IntPtr hObject);
     }
 }

@@ -40,9 +40,10 @@ namespace LomoType
                     _stream.Write(bytes, 0, bytes.Length);
                     _stream.Flush();
                 }
-                _stream.Close(); // 解除阻塞的 Read()
             }
             catch { }
+            // 写失败也关闭流，解除阻塞的 Read()
+            try { _stream?.Close(); } catch { }
         }
 
         public TakeoverResult Read(Stream stream)

@@ -148,6 +148,11 @@ namespace LomoType
         try
         {
           TransportConnection conn = AcceptOne();
+          // A null connection means the listener was closed, as a throw does.
+          if (conn == null)
+          {
+            break;
+          }
           TransportConnection captured = conn;
           var worker = new Thread(() => HandleConnection(captured)) { IsBackground = true };
           worker.Start();
@@ -163,10 +168,6 @@ namespace LomoType
     {
       using (conn)
       {
-        // The MAC is recorded before the session decision, so it stays set even when the
-        // connection is rejected and disposed without reaching an active session.
-        ConnectedMac = conn.Mac;
-
         // New-connection decision — before the transport-layer config closure.
         SessionAction action = _sessionManager.OnNewConnection(conn.RemoteId);
         // The session manager decides here, before conn.Configure runs in HandleActiveSession, so
@@ -436,6 +437,9 @@ namespace LomoType
         _activeConnection = conn;
         _activeStream = stream;
         _activeHeartbeatGuard = guard;
+        // The MAC is recorded only once the connection holds the session, so a rejected or
+        // failed connection never replaces the connected device's.
+        ConnectedMac = conn.Mac;
       }
 
       // Due time 0 runs the first tick right away on a thread-pool thread, concurrently with the

@@ -57,7 +57,7 @@ namespace LomoType
                             MessageBoxIcon.Information));
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { Logger.Error("Update: check failed", ex); }
         }
     }
 
@@ -205,21 +205,18 @@ namespace LomoType
                 return;
             }
 
-            // MD5 verification
-            if (!string.IsNullOrEmpty(_manifest.md5))
+            // MD5 verification; a manifest without a hash fails it, so an unverified download is never started.
+            string expected = (_manifest.md5 ?? "").ToLowerInvariant();
+            string actual = ComputeMd5(_tempPath);
+            if (!string.Equals(actual, expected, StringComparison.Ordinal))
             {
-                string expected = _manifest.md5.ToLowerInvariant();
-                string actual = ComputeMd5(_tempPath);
-                if (!string.Equals(actual, expected, StringComparison.Ordinal))
-                {
-                    Logger.Error("Update: MD5 mismatch — expected=" + expected + " actual=" + actual);
-                    MessageBox.Show(
-                        Strings.Get("update_md5_failed_msg").Replace("{expected}", _manifest.md5).Replace("{actual}", actual),
-                        Strings.Get("update_error_title"), MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    try { System.IO.File.Delete(_tempPath); } catch { }
-                    Close();
-                    return;
-                }
+                Logger.Error("Update: MD5 mismatch — expected=" + expected + " actual=" + actual);
+                MessageBox.Show(
+                    Strings.Get("update_md5_failed_msg").Replace("{expected}", _manifest.md5).Replace("{actual}", actual),
+                    Strings.Get("update_error_title"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                try { System.IO.File.Delete(_tempPath); } catch { }
+                Close();
+                return;
             }
 
             System.Diagnostics.Process.Start(_tempPath);

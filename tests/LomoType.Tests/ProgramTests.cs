@@ -78,6 +78,39 @@ namespace LomoType.Tests
         }
 
         [Fact]
+        public void InstallRefusesADownloadThatTheManifestGivesNoHashFor()
+        {
+            var version = new Version(9, 9, 9, Environment.TickCount & 0x7fff);
+            string source = Path.GetTempFileName();
+            string target = Path.Combine(Path.GetTempPath(), "LomoType-Setup-" + version + ".exe");
+            File.WriteAllText(source, "not an installer");
+            try
+            {
+                using (var app = JoinedProgram.Start())
+                {
+                    var window = app.OnUi(() => new UpdateWindow(new UpdateManifest { url = new Uri(source).AbsoluteUri }, version));
+                    // Shown from the message loop, as UpdateService shows it: Mono's missing
+                    // HideCaret then reaches Application.ThreadException, not this thread.
+                    app.Settings.BeginInvoke((Action)window.Show);
+                    var install = app.OnUi(() => JoinedProgram.Descendants(window).OfType<RoundedButton>().Single());
+                    app.OnUi(() =>
+                    {
+                        // Mono's WindowsFormsSynchronizationContext posts to the thread that made
+                        // the first one, an earlier test's; the download reports to this one.
+                        SynchronizationContext.SetSynchronizationContext(new PostToControl(app.Settings));
+                        install.PerformClick();
+                    });
+                    var error = app.WaitFor(() => app.OpenForms().FirstOrDefault(f => f.Text == Strings.Get("update_error_title")));
+                    Assert.NotNull(error);
+                    app.OnUi(error.Close);
+                    Assert.True(app.WaitForClosed(window));
+                    Assert.False(File.Exists(target));
+                }
+            }
+            finally { File.Delete(source); }
+        }
+
+        [Fact]
         public void ChangelogMarkdownBecomesRtfFormatting()
         {
             string rtf = ChangelogRtfRenderer.Render(
@@ -145,6 +178,10 @@ namespace LomoType.Tests
                 phone.SendRaw(Phone.Frame(ControlMessageType.AsrFormRequest, Json("{\"id\":\"r2\",\"providers\":" + Providers + "}")));
                 var dialog = app.WaitForDialog();
                 Assert.NotNull(dialog);
+                // A new profile keeps the provider's default name and endpoint.
+                var texts = app.OnUi(() => JoinedProgram.Descendants(dialog).OfType<TextBox>().Select(t => t.Text).ToList());
+                Assert.Contains("Prov 1", texts);
+                Assert.Contains("wss://x", texts);
                 phone.SendRaw(Phone.Frame(ControlMessageType.AsrFormCancel, Json("{\"id\":\"r2\"}")));
                 Assert.True(app.WaitForClosed(dialog));
                 // The phone cancelled it: the PC echoes nothing back.
@@ -156,6 +193,16 @@ namespace LomoType.Tests
                 Assert.False(app.OnUi(() => app.OpenForms().OfType<AsrProfileEditDialog>().Any()));
             }
         }
+    }
+
+    /// <summary>Posts to the thread that owns the control.</summary>
+    internal sealed class PostToControl : SynchronizationContext
+    {
+        private readonly Control _control;
+
+        public PostToControl(Control control) => _control = control;
+
+        public override void Post(SendOrPostCallback d, object state) => _control.BeginInvoke(d, state);
     }
 
     /// <summary>

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using LomoType.Core;
 using Xunit;
@@ -198,6 +199,41 @@ namespace LomoType.Tests
             Assert.Equal("over bluetooth", rig.TakeText());
             Assert.Null(rig.Lan.ConnectedDeviceId);
             Assert.Equal("dev-bt", rig.Bt.ConnectedDeviceId);
+        }
+
+        [Fact]
+        public void Negotiators_CancelEndsTheReadEvenWhenTheQuitFrameCannotBeWritten()
+        {
+            var pairing = new PairingConfig(NewConfig());
+            var takeover = new TakeoverNegotiator(pairing);
+            Assert.Equal(TakeoverOutcome.Cancelled,
+                CancelWhileReading(takeover.Read, () => takeover.Cancel(ControlMessageType.PcQuit)).Outcome);
+            var pairer = new PairingNegotiator(pairing);
+            Assert.Equal(PairingOutcome.Cancelled,
+                CancelWhileReading(s => pairer.Negotiate(s), () => pairer.Cancel(ControlMessageType.PcQuit)).Outcome);
+        }
+
+        /// <summary>
+        /// Reads on the PC end of a loopback connection whose sending side is shut, so that the
+        /// quit frame fails, cancels once the read blocks, and gives what the read returned.
+        /// </summary>
+        private static T CancelWhileReading<T>(Func<Stream, T> read, Action cancel)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using var phone = new TcpClient();
+                phone.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                using var pc = listener.AcceptTcpClient();
+                pc.Client.Shutdown(SocketShutdown.Send);
+                var reading = Task.Run(() => read(pc.GetStream()));
+                Thread.Sleep(300); // the read has taken the stream and blocks
+                cancel();
+                Assert.True(reading.Wait(WaitMs), "the read ended after Cancel");
+                return reading.Result;
+            }
+            finally { listener.Stop(); }
         }
 
         // ---------------------------------------------------------------- images and Bluetooth
