@@ -84,7 +84,7 @@ namespace LomoType
       }
 
       // Title 24pt bold.
-      var name = new Label { Text = "LomoType", AutoSize = true, Font = UiTheme.Sized(_font, 24f, FontStyle.Bold) };
+      var name = new Label { Text = "LomoType", AutoSize = true, Font = UiTheme.Sized(_font, UiTheme.AppNameFontSize, FontStyle.Bold) };
       SettingsLayout.CenterHorizontally(panel, name, y);
       panel.Controls.Add(name);
       y += 58;
@@ -94,7 +94,7 @@ namespace LomoType
         Text = Strings.Get("about_app_description"),
         AutoSize = true,
         ForeColor = UiTheme.TextSubtle,
-        Font = UiTheme.Sized(_font, 12f)
+        Font = UiTheme.Sized(_font, UiTheme.SubtitleFontSize)
       };
       SettingsLayout.CenterHorizontally(panel, desc, y);
       panel.Controls.Add(desc);
@@ -115,7 +115,7 @@ namespace LomoType
       {
         Text = "https://www.product-home.example",
         AutoSize = true,
-        Font = UiTheme.Sized(_font, 8f)
+        Font = UiTheme.Sized(_font, UiTheme.DescFontSize)
       };
       SettingsLayout.CenterHorizontally(panel, siteLink, y);
       siteLink.LinkClicked += (s, e) =>

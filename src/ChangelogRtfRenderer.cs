@@ -51,13 +51,10 @@ namespace LomoType
 
         static void WriteHeader(StringBuilder sb)
         {
-            string bodyFont = "Microsoft YaHei UI";
-            string codeFont = "Consolas";
-
             sb.Append("{\\rtf1\\ansi\\deff0\n");
             sb.Append("{\\fonttbl");
-            sb.Append("{\\f").Append(FontBody).Append(" ").Append(bodyFont).Append(";}");
-            sb.Append("{\\f").Append(FontCode).Append(" ").Append(codeFont).Append(";}");
+            sb.Append("{\\f").Append(FontBody).Append(" ").Append(UiTheme.BaseFontFamily).Append(";}");
+            sb.Append("{\\f").Append(FontCode).Append(" ").Append(UiTheme.CodeFontFamily).Append(";}");
             sb.Append("}\n");
             sb.Append("{\\colortbl;\\red60\\green60\\blue60;}\n");
             sb.Append("\\f").Append(FontBody).Append("\\fs").Append(FontSizeHalfPts).Append("\\cf1\n");

@@ -47,7 +47,7 @@ namespace LomoType
             var titleLabel = new Label
             {
                 Text = Strings.Get("pairing_code_title"),
-                Font = UiTheme.CreateFont("Microsoft YaHei UI", 12f, FontStyle.Regular),
+                Font = UiTheme.CreateFont(UiTheme.BaseFontFamily, UiTheme.SubtitleFontSize, FontStyle.Regular),
                 ForeColor = UiTheme.PairingTitleText,
                 TextAlign = ContentAlignment.MiddleCenter,
                 Size = new Size(260, 36),
@@ -59,7 +59,7 @@ namespace LomoType
             var closeBtn = new Label
             {
                 Text = "×",
-                Font = UiTheme.CreateFont("Segoe UI", 14f, FontStyle.Regular),
+                Font = UiTheme.CreateFont(UiTheme.CloseGlyphFontFamily, UiTheme.CloseGlyphFontSize, FontStyle.Regular),
                 ForeColor = UiTheme.PairingCloseIdle,
                 TextAlign = ContentAlignment.MiddleCenter,
                 Size = new Size(32, 32),
@@ -76,7 +76,7 @@ namespace LomoType
             _codeLabel = new Label
             {
                 Text = code,
-                Font = UiTheme.CreateFont("Consolas", 42f, FontStyle.Bold),
+                Font = UiTheme.CreateFont(UiTheme.CodeFontFamily, UiTheme.PairingCodeFontSize, FontStyle.Bold),
                 ForeColor = UiTheme.PairingCodeText,
                 TextAlign = ContentAlignment.MiddleCenter,
                 Size = new Size(240, 64),
@@ -92,7 +92,7 @@ namespace LomoType
             var refreshHintLabel = new Label
             {
                 Text = Strings.Get("pairing_code_refresh_hint"),
-                Font = UiTheme.CreateFont("Microsoft YaHei UI", 9f, FontStyle.Regular),
+                Font = UiTheme.CreateFont(UiTheme.BaseFontFamily, UiTheme.BaseFontSize, FontStyle.Regular),
                 ForeColor = UiTheme.TextMuted,
                 TextAlign = ContentAlignment.MiddleCenter,
                 Size = new Size(240, 24),
@@ -104,7 +104,7 @@ namespace LomoType
             _errorLabel = new Label
             {
                 Text = Strings.Get("pairing_code_error"),
-                Font = UiTheme.CreateFont("Microsoft YaHei UI", 9f, FontStyle.Regular),
+                Font = UiTheme.CreateFont(UiTheme.BaseFontFamily, UiTheme.BaseFontSize, FontStyle.Regular),
                 ForeColor = UiTheme.DangerRed,
                 TextAlign = ContentAlignment.MiddleCenter,
                 Size = new Size(240, 24),
@@ -118,7 +118,7 @@ namespace LomoType
                 var disableCheckbox = new CheckBox
                 {
                     Text = Strings.Get("pairing_disable_checkbox"),
-                    Font = UiTheme.CreateFont("Microsoft YaHei UI", 9f, FontStyle.Regular),
+                    Font = UiTheme.CreateFont(UiTheme.BaseFontFamily, UiTheme.BaseFontSize, FontStyle.Regular),
                     ForeColor = UiTheme.PairingHintText,
                     AutoSize = true,
                     BackColor = Color.Transparent

@@ -188,7 +188,7 @@ namespace LomoType
                     Location = new Point(16, 26),
                     AutoSize = true,
                     ForeColor = UiTheme.TextSubtle,
-                    Font = UiTheme.Sized(_font, 8f, FontStyle.Regular),
+                    Font = UiTheme.Sized(_font, UiTheme.DescFontSize, FontStyle.Regular),
                     BackColor = Color.Transparent,
                     Cursor = Cursors.Hand,
                 };
