@@ -224,7 +224,7 @@ namespace LomoType
             }
             catch (Exception ex)
             {
-                Logger.Error("AutoStart registry write failed: " + ex.Message, (Exception)null);
+                Logger.Error("AutoStart registry write failed: " + ex.Message);
             }
         }
     }

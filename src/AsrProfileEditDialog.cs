@@ -387,7 +387,6 @@ namespace LomoType
 			var fields = schema.CredentialFields;
 			if (fields == null) return;
 			var y = 0;
-			var fieldOverhead = InputOverhead;
 			for (var i = 0; i < fields.Count; i++)
 			{
 				var f = fields[i];
@@ -401,7 +400,7 @@ namespace LomoType
 					value = f.Default;
 				var tb = new TextBox
 				{
-					Width = _credPanel.Width - fieldOverhead,
+					Width = _credPanel.Width - InputOverhead,
 					Text = value,
 					Tag = f.Key,
 					UseSystemPasswordChar = false

@@ -48,7 +48,7 @@ namespace LomoType
 
                     if (_headerOffset < 3) return; // 需要更多数据
 
-                    _payloadLen = ((int)_headerBuf[1] << 8) | _headerBuf[2];
+                    _payloadLen = (_headerBuf[1] << 8) | _headerBuf[2];
                     _payloadBuf = new byte[_payloadLen];
                     _payloadOffset = 0;
                     _state = State.ReadPayload;

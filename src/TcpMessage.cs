@@ -33,7 +33,7 @@ namespace LomoType
             if (frame == null || frame.Length < 3) return null;
 
             var type = (ControlMessageType)frame[0];
-            var len  = (int)frame[1] << 8 | frame[2];
+            var len  = frame[1] << 8 | frame[2];
             var payload = new byte[len];
             if (frame.Length >= 3 + len)
                 Array.Copy(frame, 3, payload, 0, len);

@@ -153,8 +153,7 @@ namespace LomoType
           {
             break;
           }
-          TransportConnection captured = conn;
-          var worker = new Thread(() => HandleConnection(captured)) { IsBackground = true };
+          var worker = new Thread(() => HandleConnection(conn)) { IsBackground = true };
           worker.Start();
         }
         catch (Exception)
@@ -423,9 +422,9 @@ namespace LomoType
       Stream stream = conn.Stream;
       // Transport-layer configuration — from now on, Read() blocks indefinitely.
       conn.Configure();
-      // A ReadTimeout of -1 means infinite; liveness from here on rests only on the heartbeat
+      // With an infinite ReadTimeout, liveness from here on rests only on the heartbeat
       // timer disposing a dead connection.
-      stream.ReadTimeout = -1;
+      stream.ReadTimeout = Timeout.Infinite;
 
       // The guard is created with 5000 and 15000 ms; the timer below ticks every 5000 ms, so a
       // dead peer is detected up to one tick after the 15000 ms limit.
