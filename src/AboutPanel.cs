@@ -21,7 +21,7 @@ namespace LomoType
     private readonly TripleTapTracker _tapTracker = new TripleTapTracker(2000, 3);
     private Timer _tapTimer;
     private RoundedButton _updateBtn;
-    /// <summary>2s ticker, refreshes the update button text once UpdateChecker has the latest
+    /// <summary>2s ticker, refreshes the update button text once UpdateService has the latest
     /// version — this page is rebuilt on each switch to 关于 while the 后台静默检查更新 finishes
     /// well after the page builds, so a one-shot read at Build time would freeze on the
     /// 检查更新 CTA. Disposed when the page is rebuilt or the form closes.</summary>

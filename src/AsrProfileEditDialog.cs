@@ -308,8 +308,8 @@ namespace LomoType
 			foreach (Control c in _credPanel.Controls)
 			{
 				// Tag carries the credential key; fields with an empty key are skipped.
-				if (c is RoundedInputPanel rp && rp.Hosted is TextBox cb && cb.Tag is string key && key.Length > 0)
-					SetCredentialField(Result, key, cb.Text);
+				if (c is RoundedInputPanel rp && rp.Hosted is TextBox tb && tb.Tag is string key && key.Length > 0)
+					SetCredentialField(Result, key, tb.Text);
 			}
 			if (schema.FreeTextModel)
 				Result.Model = _modelTextBox.Text.Trim();
